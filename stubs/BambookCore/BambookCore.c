@@ -121,6 +121,8 @@ static int walk(FILE *archive, const char *wanted, uint64_t *found_length) {
         if (!read_uint(archive, &name_length, 4))
             return InvalidFile;
         char *name = malloc(name_length + 1);
+        if (name == NULL)
+            return InvalidFile;
         int ok = fread(name, 1, name_length, archive) == name_length && read_uint(archive, &data_length, 8);
         name[ok ? name_length : 0] = '\0';
         int match = ok && wanted != NULL && strcmp(name, wanted) == 0;

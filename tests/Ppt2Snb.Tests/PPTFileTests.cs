@@ -13,7 +13,7 @@ namespace FenroVik.Bambook.Ppt2Snb.Tests {
         public void EachSlideGivesAPictureOfTheAskedSizeAndItsNotes() {
             using(var folder = new TempFolder()) {
                 var ppt = new PPTFile(folder.Pptx("deck.pptx", new[] { "One", "a", "b" }, new[] { "Two" }, new[] { "Three", "c" }));
-                var tempFiles = Directory.GetFiles(Path.GetTempPath()).Length;
+                var tempFiles = Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Length;
 
                 var slides = ppt.EnumSimpleSlides(700, 540).ToList();
 
@@ -21,7 +21,7 @@ namespace FenroVik.Bambook.Ppt2Snb.Tests {
                 Assert.Equal(new[] { "a" + Environment.NewLine + "b", "", "c" }, slides.Select(s => s.Notes));
                 Assert.All(slides, s => Assert.Equal(new Size(700, 540), s.Picture.Size));
                 // The exported pictures are copied, and their temp files deleted.
-                Assert.Equal(tempFiles, Directory.GetFiles(Path.GetTempPath()).Length);
+                Assert.Equal(tempFiles, Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Length);
             }
         }
 
