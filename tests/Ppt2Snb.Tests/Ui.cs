@@ -38,7 +38,7 @@ namespace FenroVik.Bambook.Ppt2Snb.Tests {
         }
 
         /// <summary>
-        /// Answers the next message box, and gives the texts of the boxes answered so far.
+        /// Answers the next message box; the list gets its text once it is answered.
         /// </summary>
         public static List<string> AnswerMessageBox(DialogResult answer) {
             var texts = new List<string>();
