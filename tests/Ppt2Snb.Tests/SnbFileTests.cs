@@ -92,8 +92,8 @@ namespace FenroVik.Bambook.Ppt2Snb.Tests {
                 var loaded = new SnbFile();
                 loaded.Load(folder.File("book.snb"));
 
-                Assert.Equal(new[] { "Book", "Someone", "", "P", "", "About", saved.CreatedTime.ToString("yyyy-MM-dd hh:mm") },
-                    new[] { loaded.Name, loaded.Author, loaded.Copyright, loaded.Publisher, loaded.Generator, loaded.Abstract, loaded.CreatedTime.ToString("yyyy-MM-dd hh:mm") });
+                Assert.Equal(new[] { "Book", "Someone", "", "P", "", "About", saved.CreatedTime.ToString("yyyy-MM-dd HH:mm") },
+                    new[] { loaded.Name, loaded.Author, loaded.Copyright, loaded.Publisher, loaded.Generator, loaded.Abstract, loaded.CreatedTime.ToString("yyyy-MM-dd HH:mm") });
                 Assert.Equal(new[] { "First:text Hello|img 30x20|img 0x0", "Second:img 3x2|text Bye" }, loaded.Chapters.Select(c => c.Title + ":" + string.Join("|", c.Paragraphs.Select(p =>
                     p is SnbTextParagraph ? "text " + ((SnbTextParagraph)p).Text : "img " + ((SnbImageParagraph)p).Width + "x" + ((SnbImageParagraph)p).Height))));
                 var first = (SnbImageParagraph)loaded.Chapters[0].Paragraphs[1];
