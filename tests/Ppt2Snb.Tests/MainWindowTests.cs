@@ -199,6 +199,15 @@ namespace FenroVik.Bambook.Ppt2Snb.Tests {
                 Assert.Contains("操作已取消。", log);
                 Assert.Matches(@"[1-4] 未处理。", log);
                 Assert.Equal("开始(&S)", start.Text);
+
+                // A run that ends while the question is open leaves Start usable after a Yes.
+                start.PerformClick();
+                Ui.WhenDialogOpens(box => {
+                    Ui.PumpUntil(() => !worker.IsBusy);
+                    box.DialogResult = DialogResult.Yes;
+                });
+                start.PerformClick();
+                Assert.True(start.Enabled);
             }
         }
     }
